@@ -42,11 +42,13 @@ public static class Startup
     var settings = new Settings();
     configuration.GetSection("Authentication").Bind(settings);
 
-    services.AddIdentity<User, IdentityRole<System.Guid>>()
+    services.AddIdentity<TUser, IdentityRole<System.Guid>>()
       .AddEntityFrameworkStores<TDbContext>()
       .AddRoles<IdentityRole<System.Guid>>()
       .AddErrorDescriber<LocalizedIdentityErrorDescriber>()
       .AddDefaultTokenProviders();
+    // LocalizedIdentityErrorDescriber needs an IStringLocalizer.
+    services.AddLocalization();
 
     // The options name must match the scheme name registered below, or the handler gets unbound
     // default options.
@@ -56,7 +58,7 @@ public static class Startup
       .AddScheme<ApiKeySchemeOptions, ApiKeyAuthenticationHandler>("API Key", o => { });
 
     // Remove the user store as we will handle it manually.
-    var descriptor = services.SingleOrDefault(x => x.ServiceType.Equals(typeof(IUserStore<User>)));
+    var descriptor = services.SingleOrDefault(x => x.ServiceType.Equals(typeof(IUserStore<TUser>)));
     if (!descriptor.IsNull())
     {
       services.Remove(descriptor);
