@@ -17,7 +17,7 @@ var app = builder.Build();
 
 using (var scope = app.Services.CreateScope())
     scope.ServiceProvider.GetRequiredService<DbContext<User>>().Database.EnsureCreated();
-await app.CreateSuperAdmin(app.Environment);
+await app.CreateSuperAdmin(app.Environment, password: app.Configuration["SuperAdmin:Password"]);
 
 app.UseAuthentication();
 app.UseAuthorization();

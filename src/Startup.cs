@@ -193,14 +193,11 @@ public static class Startup
     if (users is null)
       return;
 
-    // Seeding happens only while no account with this fixed address exists; a custom username does
-    // not change the address checked.
-    if (await users.FindByEmailAsync("admin@company.example") is null)
+    // Seeding happens only while no account with this address (the username) exists.
+    if (await users.FindByEmailAsync(username ??= "admin@company.example") is null)
     {
-      username ??= "admin@company.example";
-      // "123" passes only the three-character development rule; "Admin!12345" has 11 characters
-      // with a digit, upper, lower and symbol, so it meets the production rules.
-      password ??= environment.IsDevelopment() ? "123" : "Admin!12345";
+      // "123" passes only the three-character development rule; elsewhere the password must be given.
+      password ??= environment.IsDevelopment() ? "123" : throw new InvalidOperationException("A super administrator password must be given outside Development.");
 
       // Create admin account.
       var admin = new User
@@ -209,7 +206,9 @@ public static class Startup
         Email = username,
         EmailConfirmed = true,
       };
-      await users.CreateAsync(admin, password);
+      var result = await users.CreateAsync(admin, password);
+      if (!result.Succeeded)
+        throw new InvalidOperationException(string.Join(" ", result.Errors.Select(x => x.Description)));
 
       // Reload admin from DB to get the ID.
       admin = await users.FindByNameAsync(admin.UserName);

@@ -1,5 +1,6 @@
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Tests;
@@ -12,11 +13,12 @@ public abstract class ExampleApp : IDisposable
     protected readonly WebApplicationFactory<Program> Factory;
     protected readonly HttpClient Client;
 
-    protected ExampleApp(string environment = "Development", Action<IServiceCollection>? services = null)
+    protected ExampleApp(string environment = "Development", Action<IServiceCollection>? services = null, string? adminPassword = null)
     {
         Factory = new WebApplicationFactory<Program>().WithWebHostBuilder(builder => builder
             .UseEnvironment(environment)
             .UseSetting("ConnectionStrings:Default", $"Data Source={TempDatabase()}")
+            .ConfigureAppConfiguration(config => config.AddInMemoryCollection([new("SuperAdmin:Password", adminPassword)]))
             .ConfigureServices(services ?? (_ => { })));
         Client = NewClient();
     }

@@ -116,13 +116,16 @@ public class SignInTests : ExampleApp
     }
 }
 
-public class ProductionTests() : ExampleApp("Production")
+public class ProductionTests() : ExampleApp("Production", adminPassword: "Given!Pass1")
 {
+    private class NoAdminPassword() : ExampleApp("Production");
+
     [Fact]
-    public async Task Production_seeds_a_strong_admin_password_and_refuses_weak_ones()
+    public async Task Production_seeds_the_given_admin_password_only_and_refuses_weak_ones()
     {
-        Assert.Equal("Failed", await Text(Post(Client, "/login", "username=admin@company.example", "password=123")));
-        var admin = await SignIn("admin@company.example", "Admin!12345");
+        Assert.Throws<InvalidOperationException>(() => new NoAdminPassword());
+        Assert.Equal("Failed", await Text(Post(Client, "/login", "username=admin@company.example", "password=Admin!12345")));
+        var admin = await SignIn("admin@company.example", "Given!Pass1");
 
         var refused = await Text(Post(admin, "/users", "username=b@test.example", "password=123"));
         Assert.Contains("Passwords must be at least 8 characters.", refused);
