@@ -42,9 +42,9 @@ public static class Startup
     var settings = new Settings();
     configuration.GetSection("Authentication").Bind(settings);
 
-    services.AddIdentity<TUser, IdentityRole<System.Guid>>()
+    services.AddIdentity<TUser, IdentityRole<Guid>>()
       .AddEntityFrameworkStores<TDbContext>()
-      .AddRoles<IdentityRole<System.Guid>>()
+      .AddRoles<IdentityRole<Guid>>()
       .AddErrorDescriber<LocalizedIdentityErrorDescriber>()
       .AddDefaultTokenProviders();
     // LocalizedIdentityErrorDescriber needs an IStringLocalizer.
@@ -75,8 +75,8 @@ public static class Startup
     services.AddTransient<IAuthorizationHandler, Handlers.HasPermissionsOrRoles>();
     // "Admin" passes for either role; "SuperAdmin" needs the exact claim.
     services.AddAuthorizationBuilder()
-      .AddPolicy("SuperAdmin", policy => policy.RequireClaim(ClaimTypes.Role, "SuperAdmin"))
-      .AddPolicy("Admin", policy => policy.AddRequirements(new Requirements.AtLeastOneRole("SuperAdmin", "Admin")));
+      .AddPolicy("SuperAdmin", policy => policy.RequireClaim(ClaimTypes.Role, Roles.SuperAdmin))
+      .AddPolicy("Admin", policy => policy.AddRequirements(new Requirements.AtLeastOneRole(Roles.SuperAdmin, Roles.Admin)));
 #pragma warning restore ASP5014
 
     services.ConfigureApplicationCookie(options =>
@@ -216,7 +216,7 @@ public static class Startup
         return;
 
       // Add the role as a claim, since RoleManager does not know about our custom type.
-      await users.AddClaimAsync(admin, new System.Security.Claims.Claim(ClaimTypes.Role, "SuperAdmin"));
+      await users.AddClaimAsync(admin, new Claim(ClaimTypes.Role, Roles.SuperAdmin));
 
       // Mark account as confirmed.
       var confirmationToken = await users.GenerateEmailConfirmationTokenAsync(admin);

@@ -2,7 +2,7 @@ using Microsoft.AspNetCore.Authorization;
 
 namespace Quasar.Common.Authentication.Requirements;
 
-public class  HasPermissionsOrRoles : IAuthorizationRequirement
+public class HasPermissionsOrRoles : IAuthorizationRequirement
 {
     public readonly List<string> Permissions;
     public readonly List<string> Roles;
